@@ -30,9 +30,9 @@ namespace Pegasus.Common.MessagingExtensions.NetMQ
             // ignored.
             if (simpleListener == null)  return;
             var type = simpleListener.TypeInterestedIn;
-            if (!_listeners.ContainsKey(simpleListener.TypeInterestedIn))
+            if (!_listeners.ContainsKey(type))
             {
-                _listeners[simpleListener.TypeInterestedIn] = simpleListener;
+                _listeners[type] = simpleListener;
                 // The socket filter is a prefix match, so the topic list below is what enforces
                 // the exact name.
                 _subscriberSocket.Subscribe(type.AssemblyQualifiedName);
@@ -59,7 +59,7 @@ namespace Pegasus.Common.MessagingExtensions.NetMQ
             var type = message.GetType();
             // Dispatch uses the exact runtime type; subclasses of a subscribed type get no
             // listener.
-            if(_listeners.ContainsKey(message.GetType()))
+            if(_listeners.ContainsKey(type))
             {
                 _listeners[type]?.RunHandler(message);
             }
